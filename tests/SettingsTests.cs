@@ -1,7 +1,7 @@
 /*
- * Tests of the jobs of src/Settings.cs (../shared/JOBS.md) under Mono. Before the first use of
- * Settings, the settings folder (XDG_CONFIG_HOME) and HKLM (MONO_REGISTRY_PATH) point at a fresh
- * temporary folder; the HKCU policy key and Run values written here are removed after each test.
+ * Tests of src/Settings.cs under Mono. Before the first use of Settings, the settings folder
+ * (XDG_CONFIG_HOME) and HKLM (MONO_REGISTRY_PATH) point at a fresh temporary folder; the HKCU
+ * policy key and Run values written here are removed after each test.
  * All tests sit in one class, so xunit runs them one after another.
  */
 using System;
@@ -65,7 +65,7 @@ namespace Fenlator
             using (var k = hive.CreateSubKey(Settings.PolicyKey)) k.SetValue(name, value, kind);
         }
 
-        // ---- one test a job ----
+        // ---- one test for each use of Settings ----
 
         [Fact]
         public void Load_FreshStartIsFirstRunWithDefaults_ThenReadsTheBlob()
@@ -187,7 +187,7 @@ namespace Fenlator
                 Assert.Null(run.GetValue("Kindtyper"));
         }
 
-        // ---- the rules the jobs rest on ----
+        // ---- the load, merge and policy rules ----
 
         [Fact]
         public void Load_UnreadableBlobKeepsDefaultsAndIsNotFirstRun()
